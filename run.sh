@@ -6,8 +6,9 @@ B=bin/Debug/net48
 RUNNER=~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
 
 build() {
+    gcc -shared -fPIC -Wall -O2 -o stubs/User32/libUser32.so stubs/User32/User32.c
     dotnet build -nologo -v q 001_StartDriverInstallation/tests
-    dotnet build -nologo -v q 002_Interfacing/src
+    dotnet build -nologo -v q 002_Interfacing/tests
 }
 
 # Windows Forms needs an X display; xvfb-run gives one when none is set.
@@ -18,7 +19,9 @@ with_display() {
 case "${1:-}" in
 test)
     build
-    with_display mono "$RUNNER" 001_StartDriverInstallation/tests/$B/StartDriverInstallation.Tests.dll
+    # -noshadow: Interfacing.dll must stay beside libUser32.so, which Mono looks for there.
+    with_display mono "$RUNNER" 001_StartDriverInstallation/tests/$B/StartDriverInstallation.Tests.dll \
+        002_Interfacing/tests/$B/Interfacing.Tests.dll -noshadow
     ;;
 helper)
     build
@@ -46,8 +49,13 @@ helper)
     echo "== marker"
     ls -l /usr/share/EvsazoInstallInfo/1.0.0.dat
     ;;
+vapp)
+    build
+    cd stubs/vapp/$B
+    exec ./vapp vapp.exe
+    ;;
 *)
-    echo "usage: bash run.sh test|helper [folder]" >&2
+    echo "usage: bash run.sh test|helper [folder]|vapp" >&2
     exit 2
     ;;
 esac
