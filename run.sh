@@ -9,6 +9,7 @@ build() {
     gcc -shared -fPIC -Wall -O2 -o stubs/User32/libUser32.so stubs/User32/User32.c
     dotnet build -nologo -v q 001_StartDriverInstallation/tests
     dotnet build -nologo -v q 002_Interfacing/tests
+    dotnet build -nologo -v q 002_Interfacing/example
 }
 
 # Windows Forms needs an X display; xvfb-run gives one when none is set.
@@ -54,8 +55,17 @@ vapp)
     cd stubs/vapp/$B
     exec ./vapp vapp.exe
     ;;
+example)
+    build
+    log=$(mktemp)
+    (cd stubs/vapp/$B && exec ./vapp vapp.exe) > "$log" &
+    vapp=$!
+    trap 'kill $vapp; rm -f "$log"' EXIT
+    until grep -q "^window" "$log"; do kill -0 $vapp; sleep 0.2; done
+    mono 002_Interfacing/example/$B/Example.exe ${2:+"$2"}
+    ;;
 *)
-    echo "usage: bash run.sh test|helper [folder]|vapp" >&2
+    echo "usage: bash run.sh test|helper [folder]|vapp|example [csv]" >&2
     exit 2
     ;;
 esac

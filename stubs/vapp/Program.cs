@@ -1,8 +1,10 @@
 // Stand-in for vapp.exe, the measurement application (version 3.5) that DLLInterface drives
 // through window messages. It opens its main window "Light Inspector" and serves it one message at
-// a time, as a window procedure does, until it is stopped; the window closes when it ends.
+// a time, as a window procedure does, until it is stopped; the window closes when it ends. The
+// interface commands are answered by the simulated measurement setup in Setup.cs.
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Interfacing;
 using PririRo;
@@ -12,7 +14,7 @@ namespace vapp
     static class Program
     {
         static int received;
-        static long callback;
+        static readonly Setup setup = new Setup();
 
         static void Main(string[] args)
         {
@@ -35,8 +37,8 @@ namespace vapp
                 DLLInterface.TIntefaceCommands command = (DLLInterface.TIntefaceCommands)dwData;
                 long[] arguments = new long[Math.Max(payload.Length - 2, 0)];
                 Array.Copy(payload, 2, arguments, 0, arguments.Length);
-                Console.WriteLine(command + " " + string.Join(" ", arguments, 0, Math.Min(arguments.Length, 4)));
-                long[] reply = Answer(command, arguments);
+                Console.WriteLine(command + " " + string.Join(" ", arguments.Take(4)));
+                long[] reply = setup.Answer(command, arguments);
                 byte[] bytes = new byte[reply.Length * sizeof(long)];
                 Buffer.BlockCopy(reply, 0, bytes, 0, bytes.Length);
                 WriteProcessMemory((int)payload[0], payload[1], bytes);
@@ -62,21 +64,6 @@ namespace vapp
             Console.WriteLine("message 0x" + msg.ToString("X4") + " " + wParam + " " + dwData);
             bool own = msg == MessageHelper.VISO_WM_MY_MSG || msg == MessageHelper.VISO_WM_MY_MSG_VREP || msg == MessageHelper.VISO_WM_INTERFACE_MSG;
             return own ? 1 : 0;
-        }
-
-        /// <summary>
-        /// The reply to an interface command, exactly as many values as the library reads for it.
-        /// </summary>
-        static long[] Answer(DLLInterface.TIntefaceCommands command, long[] arguments)
-        {
-            switch (command)
-            {
-                case DLLInterface.TIntefaceCommands.OPEN:
-                    callback = arguments[0];
-                    return new long[] { 380, 780 };
-                default:
-                    return new long[0];
-            }
         }
 
         /// <summary>

@@ -50,7 +50,16 @@ namespace vapp
                         dwData = reader.ReadInt64();
                         data = reader.ReadBytes(reader.ReadInt32());
                     }
-                    new BinaryWriter(stream).Write(windowProc(msg, wParam, dwData, data));
+                    int result = 0;
+                    try
+                    {
+                        result = windowProc(msg, wParam, dwData, data);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("error " + e.Message);
+                    }
+                    new BinaryWriter(stream).Write(result);
                 }
             }
         }
