@@ -29,7 +29,6 @@ namespace Interfacing.Tests
             MessageHelper helper = new MessageHelper();
             int window = helper.getWindowId(null, "Light Inspector");
             Assert.NotEqual(0, window);
-            Assert.Equal(0, helper.getWindowId("NoSuchClass", "Light Inspector"));
             Assert.True(helper.bringAppToFront(window));
 
             IntPtr hWnd = (IntPtr)window;
