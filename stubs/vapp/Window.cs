@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using PririRo;
 
 namespace vapp
 {
@@ -45,7 +46,7 @@ namespace vapp
                     reader.ReadInt64();
                     long dwData = 0;
                     byte[] data = new byte[0];
-                    if (msg == 0x004A)
+                    if (msg == MessageHelper.WM_COPYDATA)
                     {
                         dwData = reader.ReadInt64();
                         data = reader.ReadBytes(reader.ReadInt32());
