@@ -42,12 +42,13 @@ namespace StartDriverInstallation
             {
                 // Bits ermitteln
                 string strOsBits = "??bit";
-                // Any pointer size other than 4 or 8 leaves "??bit".
-                if (IntPtr.Size == 4)
+                // The bitness of Windows, not of this process, which may run as 32-bit on 64-bit
+                // Windows.
+                if (!Environment.Is64BitOperatingSystem)
                 {
                     strOsBits = "32bit";
                 }
-                if (IntPtr.Size == 8)
+                if (Environment.Is64BitOperatingSystem)
                 {
                     strOsBits = "64bit";
                 }
@@ -151,8 +152,8 @@ namespace StartDriverInstallation
                 Form1 waitform = new Form1(p);
                 // ShowDialog blocks until the dialog closes, so the driver step never starts
                 // before then.
-                waitform.ShowDialog();
                 waitform.TopMost = true;
+                waitform.ShowDialog();
                 waitform.Close();
             }
             catch (System.Exception)
@@ -161,9 +162,9 @@ namespace StartDriverInstallation
 
             // Auf x64-Treiber prüfen
             bool Is64BitSystem = false;
-            // The installer choice follows the bitness of this process as IntPtr.Size reports it,
-            // not the bitness of Windows.
-            if (IntPtr.Size == 8)
+            // The installer choice follows the bitness of Windows, not of this process: a 32-bit
+            // helper on 64-bit Windows still needs the 64-bit installer.
+            if (Environment.Is64BitOperatingSystem)
             {
                 Is64BitSystem = true;
             }
