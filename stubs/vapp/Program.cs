@@ -13,7 +13,6 @@ namespace vapp
 {
     static class Program
     {
-        static int received;
         static readonly Setup setup = new Setup();
 
         static void Main(string[] args)
@@ -28,7 +27,6 @@ namespace vapp
 
         static int WindowProc(int msg, long wParam, long dwData, byte[] data)
         {
-            received++;
             long[] payload = new long[data.Length / sizeof(long)];
             Buffer.BlockCopy(data, 0, payload, 0, payload.Length * sizeof(long));
             if (msg == MessageHelper.WM_COPYDATA && wParam == MessageHelper.VISO_WM_INTERFACE_MSG)
@@ -57,8 +55,11 @@ namespace vapp
             }
             if (msg == MessageHelper.WM_COPYDATA && dwData == 102)
             {
-                // The status goes into the sender's 100-byte buffer: messages received, in byte 0.
-                WriteProcessMemory((int)payload[0], payload[1], new byte[] { (byte)received });
+                // Slot 2 names the requested command; its reply fills the sender's 100-byte buffer.
+                long[] reply = setup.Answer((DLLInterface.TIntefaceCommands)payload[2], payload.Skip(3).ToArray());
+                byte[] bytes = new byte[Math.Min(reply.Length * sizeof(long), 100)];
+                Buffer.BlockCopy(reply, 0, bytes, 0, bytes.Length);
+                WriteProcessMemory((int)payload[0], payload[1], bytes);
                 return 1;
             }
             Console.WriteLine("message 0x" + msg.ToString("X4") + " " + wParam + " " + dwData);

@@ -59,7 +59,10 @@ namespace Interfacing
 
                 // The callback is passed by its raw function pointer in payload slot 2. Its
                 // signature must match the StdCall delegate declared below.
-                IntPtr pFunction = Marshal.GetFunctionPointerForDelegate(new ManagedTypeSignature(MyManagedMethod));
+                // The delegate is kept in a field, as the collector would otherwise free it while
+                // the application still holds its pointer.
+                callback = new ManagedTypeSignature(MyManagedMethod);
+                IntPtr pFunction = Marshal.GetFunctionPointerForDelegate(callback);
 
                 // Every payload keeps slots 0 and 1 free, and arguments start at slot 2. The reply
                 // here is read back from the same 4096-slot array.
@@ -890,6 +893,7 @@ namespace Interfacing
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.StdCall, SetLastError = true)]
         delegate void ManagedTypeSignature(uint a, uint b);
+        static ManagedTypeSignature callback;
 
 
         void MyManagedMethod(uint a, uint b)

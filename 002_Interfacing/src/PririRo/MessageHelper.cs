@@ -91,7 +91,9 @@ namespace PririRo
             IntPtr wParam = (IntPtr)(int)VISO_WM_INTERFACE_MSG;
             // The reply buffer is unmanaged so its address stays fixed while the receiver writes
             // into it; it holds returnDataLength longs, e.g. 4 results take 32 bytes.
+            // It starts zeroed, so a send that nobody handles returns zeros.
             IntPtr WindowHandle = Marshal.AllocHGlobal(returnDataLength * sizeof(long));
+            Marshal.Copy(new long[returnDataLength], 0, WindowHandle, returnDataLength);
             commandData[0] = ProcessId;
             commandData[1] = WindowHandle.ToInt64();
             // cbData counts bytes, not elements: 2 longs give 16.
@@ -123,11 +125,13 @@ namespace PririRo
             Process process = Process.GetCurrentProcess(); ;
             byte[] result = new byte[100];
             IntPtr Processed_Data_Ptr = Marshal.AllocHGlobal(result.Length);
+            Marshal.Copy(result, 0, Processed_Data_Ptr, result.Length);
 
-            // Ten slots are sent although only the first two are filled; the rest stay zero.
+            // Ten slots are sent although only the first three are filled; the rest stay zero.
             long[] commandData = new long[10];
             commandData[0] = process.Id;
             commandData[1] = Processed_Data_Ptr.ToInt64();
+            commandData[2] = (long)interfaceCommand;
             int cbData = commandData.Length * sizeof(long);
             IntPtr lpData = Marshal.AllocHGlobal(cbData);
             Marshal.Copy(commandData, 0, lpData, commandData.Length);
