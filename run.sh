@@ -7,9 +7,9 @@ RUNNER=~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.e
 
 build() {
     gcc -shared -fPIC -Wall -O2 -o stubs/User32/libUser32.so stubs/User32/User32.c
-    dotnet build -nologo -v q 001_StartDriverInstallation/tests
-    dotnet build -nologo -v q 002_Interfacing/tests
-    dotnet build -nologo -v q 002_Interfacing/example
+    dotnet build -nologo -v q StartDriverInstallation/tests
+    dotnet build -nologo -v q Interfacing/tests
+    dotnet build -nologo -v q Interfacing/example
 }
 
 # Windows Forms needs an X display; xvfb-run gives one when none is set.
@@ -21,8 +21,8 @@ case "${1:-}" in
 test)
     build
     # -noshadow: Interfacing.dll must stay beside libUser32.so, which Mono looks for there.
-    with_display mono "$RUNNER" 001_StartDriverInstallation/tests/$B/StartDriverInstallation.Tests.dll \
-        002_Interfacing/tests/$B/Interfacing.Tests.dll -noshadow
+    with_display mono "$RUNNER" StartDriverInstallation/tests/$B/StartDriverInstallation.Tests.dll \
+        Interfacing/tests/$B/Interfacing.Tests.dll -noshadow
     ;;
 helper)
     build
@@ -31,7 +31,7 @@ helper)
     mkdir -p "$inst/Driver"
     cp stubs/vapp/$B/vapp.exe "$inst/"
     echo "Setup" > "$inst/sysio.dat"
-    cp 001_StartDriverInstallation/src/$B/StartDriverInstallation.exe "$inst/Driver/"
+    cp StartDriverInstallation/src/$B/StartDriverInstallation.exe "$inst/Driver/"
     echo "1.0.0" > "$inst/Driver/DriverVersion.txt"
     cp stubs/DPInst/$B/DPInst.exe "$inst/Driver/DPInst.exe"
     cp stubs/DPInst/$B/DPInst.exe "$inst/Driver/DPInst64.exe"
@@ -62,7 +62,7 @@ example)
     vapp=$!
     trap 'kill $vapp; rm -f "$log"' EXIT
     until grep -q "^window" "$log"; do kill -0 $vapp; sleep 0.2; done
-    mono 002_Interfacing/example/$B/Example.exe ${2:+"$2"}
+    mono Interfacing/example/$B/Example.exe ${2:+"$2"}
     ;;
 *)
     echo "usage: bash run.sh test|helper [folder]|vapp|example [csv]" >&2
