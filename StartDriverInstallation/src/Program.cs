@@ -24,8 +24,7 @@ namespace StartDriverInstallation
             Application.SetCompatibleTextRenderingDefault(false);
 
             // Variablen initialisieren
-            string strExeDir = Application.ExecutablePath; 
-            strExeDir = System.IO.Path.GetDirectoryName(strExeDir);
+            string strExeDir = Path.GetDirectoryName(Application.ExecutablePath);
 
             // The helper runs from a subfolder, so vapp.exe and sysio.dat are looked up one level
             // up.
@@ -41,13 +40,9 @@ namespace StartDriverInstallation
             try
             {
                 // Bits ermitteln
-                string strOsBits = "??bit";
+                string strOsBits = "32bit";
                 // The bitness of Windows, not of this process, which may run as 32-bit on 64-bit
                 // Windows.
-                if (!Environment.Is64BitOperatingSystem)
-                {
-                    strOsBits = "32bit";
-                }
                 if (Environment.Is64BitOperatingSystem)
                 {
                     strOsBits = "64bit";
@@ -80,7 +75,7 @@ namespace StartDriverInstallation
                     fvi = FileVersionInfo.GetVersionInfo(sBinPath);
                 }
 
-                StringBuilder sb = new System.Text.StringBuilder();
+                StringBuilder sb = new StringBuilder();
 
                 if (fvi == null)
                 {
@@ -161,13 +156,9 @@ namespace StartDriverInstallation
             }
 
             // Auf x64-Treiber prüfen
-            bool Is64BitSystem = false;
             // The installer choice follows the bitness of Windows, not of this process: a 32-bit
             // helper on 64-bit Windows still needs the 64-bit installer.
-            if (Environment.Is64BitOperatingSystem)
-            {
-                Is64BitSystem = true;
-            }
+            bool Is64BitSystem = Environment.Is64BitOperatingSystem;
 
             // Driver-Version holen
             string InstFlagFile = Path.GetDirectoryName(Application.ExecutablePath) + @"\DriverVersion.txt";
