@@ -27,10 +27,7 @@ namespace Interfacing
         public DLLInterface() 
         {
             // Process names are tried in this order, and the first non-empty match wins.
-            string strProcName = "vapp";
-            Process[] getProc = null;
-
-            getProc = Process.GetProcessesByName(strProcName);
+            Process[] getProc = Process.GetProcessesByName("vapp");
             if (getProc == null || getProc.Length == 0)
             {
                 getProc = Process.GetProcessesByName("ColorLab");
@@ -41,21 +38,20 @@ namespace Interfacing
             }
             if (getProc != null && getProc.Length != 0)
             {
-                Process F = getProc[0];
+                Process appProcess = getProc[0];
 
                 // Only the first two matches are compared. The one holding more handles is taken
                 // as the live instance.
-                if (getProc.Length > 1 && getProc[1].HandleCount > F.HandleCount)
+                if (getProc.Length > 1 && getProc[1].HandleCount > appProcess.HandleCount)
                 {
-                    F = getProc[1];
+                    appProcess = getProc[1];
                 }
                 
                 // The id sent with every message is this client's own process id, not the target
                 // application's.
-                Process currentPro = Process.GetCurrentProcess();
-                ProcessId = currentPro.Id;
+                ProcessId = Process.GetCurrentProcess().Id;
 
-                MainHandle = F.MainWindowHandle;
+                MainHandle = appProcess.MainWindowHandle;
 
                 // The callback is passed by its raw function pointer in payload slot 2. Its
                 // signature must match the StdCall delegate declared below.
@@ -116,7 +112,7 @@ namespace Interfacing
         public void OverrideIntegrationTime(int IntegrationTime)
         {
             long[] data = new long[1 + 1 + 1];
-            data[2] = (long)IntegrationTime;
+            data[2] = IntegrationTime;
             msg.sendWindowsInterfaceMessage(MainHandle, ProcessId, TIntefaceCommands.SET_INTEGRATION, 0, data);
         }
 
@@ -503,15 +499,15 @@ namespace Interfacing
             char[] name = waveform_name.ToCharArray();
             long[] data = new long[1 + 1 + 1 + name.Length];
 
-            byte[] tem = BitConverter.GetBytes(lumen);
+            byte[] lumenBytes = BitConverter.GetBytes(lumen);
             byte[] flux = new byte[8];
-            tem.CopyTo(flux, 0);
+            lumenBytes.CopyTo(flux, 0);
 
 
             data[2] = BitConverter.ToInt64(flux, 0);
             for (int i = 0; i < name.Length; i++)
             {
-                data[i + 3] = (long)name[i];
+                data[i + 3] = name[i];
             }
             
             msg.sendWindowsInterfaceMessage(MainHandle, ProcessId, TIntefaceCommands.TLA_LOAD_WAVE, 0, data);
@@ -537,7 +533,7 @@ namespace Interfacing
             long[] data = new long[1 + 1 + name.Length];
             for (int i = 0; i < name.Length; i++)
             {
-                data[i + 2] = (long)name[i];
+                data[i + 2] = name[i];
             }
             msg.sendWindowsInterfaceMessage(MainHandle, ProcessId, TIntefaceCommands.SAVE_MEASUREMENT, 0, data);
         }
@@ -548,7 +544,7 @@ namespace Interfacing
             long[] data = new long[1 + 1 + name.Length];
             for (int i = 0; i < name.Length; i++)
             {
-                data[i + 2] = (long)name[i];
+                data[i + 2] = name[i];
             }
             long[] result = msg.sendWindowsInterfaceMessage(MainHandle, ProcessId, TIntefaceCommands.MEASUREMENT_EXIST, 1, data);
             return Convert.ToBoolean(result[0]);
@@ -572,7 +568,7 @@ namespace Interfacing
             long[] data = new long[1 + 1 + name.Length];
             for (int i = 0; i < name.Length; i++)
             {
-                data[i + 2] = (long)name[i];
+                data[i + 2] = name[i];
             }
             msg.sendWindowsInterfaceMessage(MainHandle, ProcessId, TIntefaceCommands.SET_INFO_FIELDS, 0, data);
         }
@@ -597,7 +593,7 @@ namespace Interfacing
             long[] data = new long[1 + 1 + name.Length];
             for (int i = 0; i < name.Length; i++)
             {
-                data[i + 2] = (long)name[i];
+                data[i + 2] = name[i];
             }
             msg.sendWindowsInterfaceMessage(MainHandle, ProcessId, TIntefaceCommands.SET_INFO_FIELDS_MULTI, 0, data);
         }
@@ -741,7 +737,7 @@ namespace Interfacing
             long[] data = new long[1 + 1 + 1 + name.Length];
             for (int i = 0; i < name.Length; i++)
             {
-                data[i + 3] = (long)name[i];
+                data[i + 3] = name[i];
             }
             data[2] = itemNumber;
             msg.sendWindowsInterfaceMessage(MainHandle, ProcessId, TIntefaceCommands.EXPORT_DATA_TO_XLSX, 0, data);
@@ -753,7 +749,7 @@ namespace Interfacing
             long[] data = new long[1 + 1 + 1 + name.Length];
             for (int i = 0; i < name.Length; i++)
             {
-                data[i + 3] = (long)name[i];
+                data[i + 3] = name[i];
             }
             data[2] = itemNumber;
             msg.sendWindowsInterfaceMessage(MainHandle, ProcessId, TIntefaceCommands.EXPORT_DATA_TO_CSV, 0, data);

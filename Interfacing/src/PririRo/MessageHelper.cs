@@ -88,14 +88,14 @@ namespace PririRo
             {
                 commandData = new long[2];
             }
-            IntPtr wParam = (IntPtr)(int)VISO_WM_INTERFACE_MSG;
+            IntPtr wParam = (IntPtr)VISO_WM_INTERFACE_MSG;
             // The reply buffer is unmanaged so its address stays fixed while the receiver writes
             // into it; it holds returnDataLength longs, e.g. 4 results take 32 bytes.
             // It starts zeroed, so a send that nobody handles returns zeros.
-            IntPtr WindowHandle = Marshal.AllocHGlobal(returnDataLength * sizeof(long));
-            Marshal.Copy(new long[returnDataLength], 0, WindowHandle, returnDataLength);
+            IntPtr replyBuffer = Marshal.AllocHGlobal(returnDataLength * sizeof(long));
+            Marshal.Copy(new long[returnDataLength], 0, replyBuffer, returnDataLength);
             commandData[0] = ProcessId;
-            commandData[1] = WindowHandle.ToInt64();
+            commandData[1] = replyBuffer.ToInt64();
             // cbData counts bytes, not elements: 2 longs give 16.
             int cbData = commandData.Length * sizeof(long);
             IntPtr lpData = Marshal.AllocHGlobal(cbData);
@@ -110,9 +110,9 @@ namespace PririRo
             // SendMessage blocks until the receiver has handled WM_COPYDATA, so by now the
             // receiver has filled the buffer whose address went out in slot 1; reading before the
             // send returns would see uninitialised memory.
-            Marshal.Copy(WindowHandle, result, 0, result.Length);
+            Marshal.Copy(replyBuffer, result, 0, result.Length);
 
-            Marshal.FreeHGlobal(WindowHandle);
+            Marshal.FreeHGlobal(replyBuffer);
             Marshal.FreeHGlobal(lpData);
             return result;
         }
@@ -121,15 +121,13 @@ namespace PririRo
 
         public int sendWindowsDataMessage(IntPtr hWnd, IntPtr wParam, DLLInterface.TIntefaceCommands interfaceCommand)
         {
-            int testSend = 0;
-            Process process = Process.GetCurrentProcess(); ;
             byte[] result = new byte[100];
             IntPtr Processed_Data_Ptr = Marshal.AllocHGlobal(result.Length);
             Marshal.Copy(result, 0, Processed_Data_Ptr, result.Length);
 
             // Ten slots are sent although only the first three are filled; the rest stay zero.
             long[] commandData = new long[10];
-            commandData[0] = process.Id;
+            commandData[0] = Process.GetCurrentProcess().Id;
             commandData[1] = Processed_Data_Ptr.ToInt64();
             commandData[2] = (long)interfaceCommand;
             int cbData = commandData.Length * sizeof(long);
@@ -142,7 +140,7 @@ namespace PririRo
             cds.dwData = (IntPtr)102;
             cds.lpData = lpData;
             cds.cbData = cbData;
-            testSend = MessageHelper.SendMessage(hWnd, MessageHelper.WM_COPYDATA, wParam, ref cds);
+            int testSend = MessageHelper.SendMessage(hWnd, MessageHelper.WM_COPYDATA, wParam, ref cds);
 
             Marshal.Copy(Processed_Data_Ptr, result, 0, result.Length);
             Marshal.FreeHGlobal(Processed_Data_Ptr);
@@ -154,7 +152,6 @@ namespace PririRo
         }
         public int sendWindowsDataMessage(IntPtr hWnd, IntPtr wParam, byte[] data)
         {
-            int testSend = 0;
             IntPtr Processed_Data_Ptr = Marshal.AllocHGlobal(data.Length);
             Marshal.Copy(data, 0, Processed_Data_Ptr, data.Length);
            
@@ -163,7 +160,7 @@ namespace PririRo
             cds.dwData = (IntPtr)101;
             cds.lpData = Processed_Data_Ptr;
             cds.cbData = data.Length;
-            testSend = MessageHelper.SendMessage(hWnd, MessageHelper.WM_COPYDATA, wParam, ref cds);
+            int testSend = MessageHelper.SendMessage(hWnd, MessageHelper.WM_COPYDATA, wParam, ref cds);
             // Freeing right after SendMessage relies on the call being synchronous; a posted
             // message would outlive this buffer.
             Marshal.FreeHGlobal(Processed_Data_Ptr);
@@ -172,7 +169,6 @@ namespace PririRo
         }
         public int sendWindowsStringMessage(IntPtr hWnd, IntPtr wParam, string msg)
         {
-            int testSend = 0;
             Int32 numBytes =  System.Text.Encoding.Default.GetBytes(msg).Length;
 
             COPYDATASTRUCT cds;
@@ -182,16 +178,12 @@ namespace PririRo
             // receiver gets the whole string; numBytes uses the same ANSI code page as the
             // marshaller.
             cds.cbData = numBytes+1;
-            testSend = MessageHelper.SendMessage(hWnd, MessageHelper.WM_COPYDATA, wParam, ref cds);
-
-            return testSend;
+            return MessageHelper.SendMessage(hWnd, MessageHelper.WM_COPYDATA, wParam, ref cds);
         }
 
         public int sendWindowsMessage( IntPtr hWnd, int Msg, IntPtr wParam, IntPtr lParam)
         {
-            int testSend = 0;
-            testSend = MessageHelper.SendMessage(hWnd, Msg, wParam, lParam);
-            return testSend;
+            return MessageHelper.SendMessage(hWnd, Msg, wParam, lParam);
         }
     }
 }
